@@ -30,18 +30,8 @@ namespace Quasalin
 
     public static bool IsValidIPv4(string s)
     {
-      if (!Regex.IsMatch(s, "^[0-9]{1,3}(\\.[0-9]{1,3}){3}$"))
-      {
-        return false;
-      }
-      foreach (string part in s.Split('.'))
-      {
-        if (int.Parse(part) > 255)
-        {
-          return false;
-        }
-      }
-      return true;
+      IPAddress ip;
+      return Regex.IsMatch(s, "^[0-9]{1,3}(\\.[0-9]{1,3}){3}$") && IPAddress.TryParse(s, out ip);
     }
 
     public static bool IsPrivateIp(string ip)
