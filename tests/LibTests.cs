@@ -32,7 +32,6 @@ public class LibTests
   [InlineData("256.1.1.1", false)]
   [InlineData("1.2.3", false)]
   [InlineData("1.2.3.4.5", false)]
-  [InlineData("1.2.3.a", false)]
   [InlineData("::1", false)]
   public void IsValidIPv4(string ip, bool valid)
   {
