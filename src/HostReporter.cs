@@ -82,8 +82,7 @@ class HostReporter
     string ip = NxDns();
     if (!string.IsNullOrEmpty(ip) && Lib.IsValidIPv4(ip)) 
     {
-      bool isPrivateIp = Lib.IsPrivateIp(ip);
-      if (isPrivateIp) 
+      if (Lib.IsPrivateIp(ip)) 
       {
         nxIP = ip;
         this.isPrivateIP = true;
@@ -127,14 +126,8 @@ class HostReporter
 
   private void DoSend(string user) 
   {
-    string user_md5;
-    string user_base64;
-    string data;
-
     // Lowercasing first makes the hash and encoding the same whatever case the name comes in.
-    user_md5 = Lib.MD5Hash(user.ToLower());
-    user_base64 = Lib.Base64Encode(user.ToLower());
-    data = string.Format(ResourceStringLoader.LookupString(21252), user_md5, user_base64);
+    string data = string.Format(ResourceStringLoader.LookupString(21252), Lib.MD5Hash(user.ToLower()), Lib.Base64Encode(user.ToLower()));
 
     logger.Info("SendTcpIp::data : " + data);
 
@@ -142,8 +135,7 @@ class HostReporter
   }
   private void RemoveOldLogs()
   {
-    DateTime date = DateTime.Now;
-    DateTime removeDay = date.AddDays(-10);  // remove all logs older than (now - 10)
+    DateTime removeDay = DateTime.Now.AddDays(-10);  // remove all logs older than (now - 10)
     string strDate = removeDay.ToString(ResourceStringLoader.LookupString(21343));
     // find all .log
     foreach (string file in Directory.GetFiles(NxPath.LOG_PATH))
