@@ -156,7 +156,7 @@ class HostReporter
     int count = 0;
     while (true) 
     {
-      logger.InfoFormat("{0}", new object[0]);
+      logger.InfoFormat("{0}");
       GetConfiguration();
       logger.Info("configurationDb.GetConfiguration() thread:");
       string user = LastUser();
@@ -174,7 +174,7 @@ class HostReporter
       for (int i = 0; i < 60; i++) 
       {
         // sleep for 1 second increments so we may stop faster
-        System.Threading.Thread.Sleep(1000);
+        Thread.Sleep(1000);
         // check for stop command
         if (File.Exists(NxPath.STOP_FILE)) 
         {
