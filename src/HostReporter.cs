@@ -26,16 +26,16 @@ class HostReporter
     NetworkInterface[] adapters = NetworkInterface.GetAllNetworkInterfaces();
     foreach (NetworkInterface adapter in adapters) 
     {
-      // This returns the first valid IPv4 server of the first adapter that is up, or empty if
-      // there is none.
+      // This returns the first valid IPv4 server of the adapters that are up, in order, or empty
+      // if there is none.
       if (adapter.OperationalStatus == OperationalStatus.Up) 
       {
         foreach (IPAddress ip in adapter.GetIPProperties().DnsAddresses) 
         {
-          string ip1 = ip.ToString();
-          if (Lib.IsValidIPv4(ip1)) 
+          string address = ip.ToString();
+          if (Lib.IsValidIPv4(address)) 
           {
-            return ip1;
+            return address;
           }
         }
       }
